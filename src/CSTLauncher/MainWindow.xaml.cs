@@ -82,7 +82,7 @@ namespace CSTLauncher
                     var originalArgs = Environment.GetCommandLineArgs();
                     // Skip(1) drops the launcher's own path. The launcher's arguments go before
                     // the generated ones in the final argument string.
-                    string passThroughArgs = string.Join(" ", originalArgs.Skip(1));
+                    string passThroughArgs = string.Join(" ", originalArgs.Skip(1).Select(a => a.Contains(' ') ? $"\"{a}\"" : a));
                     // DirectX 12 is requested whenever the DX11 button is not checked.
                     string args = rbDx11.IsChecked == true ? "-force-d3d11" : "-force-d3d12";
 
@@ -133,9 +133,10 @@ namespace CSTLauncher
 
                     // Exited only fires when EnableRaisingEvents is set. It fires on a worker
                     // thread, so the button reset has to go through the Dispatcher.
-                    _gameProcess = new Process() { StartInfo = startInfo, EnableRaisingEvents = true };
-                    _gameProcess.Exited += (s, ev) => Dispatcher.Invoke(() => { btnPlay.IsEnabled = true; btnPlay.Content = "PLAY NOW"; });
-                    _gameProcess.Start();
+                    var gameProcess = new Process() { StartInfo = startInfo, EnableRaisingEvents = true };
+                    gameProcess.Exited += (s, ev) => Dispatcher.Invoke(() => { btnPlay.IsEnabled = true; btnPlay.Content = "PLAY NOW"; });
+                    gameProcess.Start();
+                    _gameProcess = gameProcess;
                     btnPlay.IsEnabled = false;
                     btnPlay.Content = "GAME IS RUNNING";
                     // Minimizing triggers Window_StateChanged, which hides the window to the tray
