@@ -16,7 +16,7 @@ namespace CSTLauncher
         R_2560x1440, R_3840x2160, R_2560x1080, R_3440x1440
     }
 
-    public partial class MainWindow : System.Windows.Window
+    public partial class MainWindow : Window
     {
         private Process? _gameProcess;
 
@@ -57,7 +57,7 @@ namespace CSTLauncher
             if (!dx12Exists) rbDx12.IsEnabled = false;
         }
 
-        private void txtVersion_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void txtVersion_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (File.Exists("changelog.txt"))
                 Process.Start(new ProcessStartInfo("changelog.txt") { UseShellExecute = true });
@@ -161,7 +161,7 @@ namespace CSTLauncher
                 this.WindowState = WindowState.Normal;
                 CustomModal.Visibility = Visibility.Visible;
             }
-            else { System.Windows.Application.Current.Shutdown(); }
+            else { Application.Current.Shutdown(); }
         }
 
         private void CloseModal_Click(object sender, RoutedEventArgs e) { CustomModal.Visibility = Visibility.Hidden; }
@@ -171,7 +171,7 @@ namespace CSTLauncher
             // The game can exit between the check in Exit_Click and this click. A failed Kill is
             // ignored so shutdown still happens.
             try { _gameProcess?.Kill(); } catch { }
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
 
         private void Window_StateChanged(object sender, EventArgs e)
