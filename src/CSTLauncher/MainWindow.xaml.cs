@@ -86,7 +86,7 @@ namespace CSTLauncher
                     // DirectX 12 is requested whenever the DX11 button is not checked.
                     string args = rbDx11.IsChecked == true ? "-force-d3d11" : "-force-d3d12";
 
-                    if (chkForceRatio.IsChecked == true)
+                    if (chkForceResolution.IsChecked == true)
                     {
                         var selectedItem = cbResolution.SelectedItem as ComboBoxItem;
                         if (selectedItem != null)
